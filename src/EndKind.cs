@@ -8,7 +8,7 @@ namespace IaxTest;
 /// </summary>
 public enum EndKind
 {
-    None,
+    Unknown,
     Local,
     RemoteHangup,
     Rejected,

@@ -59,8 +59,8 @@ public sealed class Session : IDisposable
     /// Each connect attempt replaces both analyzers, so a reader that kept an old instance stops
     /// seeing new frames. Always go through CurrentSpectrum.
     /// </summary>
-    public SpectrumAnalyzer RxSpec { get; private set; } = new(160, minHz: 100, maxHz: 4000);
-    public SpectrumAnalyzer MicSpec { get; private set; } = new(160, minHz: 100, maxHz: 4000);
+    public SpectrumAnalyzer RxSpec { get; private set; } = new(160, fMin: 100, fMax: 4000);
+    public SpectrumAnalyzer MicSpec { get; private set; } = new(160, fMin: 100, fMax: 4000);
     public string SpectrumSource = "auto"; // "mic" | "rx" | "auto" (mic while keyed, else RX)
     /// <summary>
     /// In "auto", the spectrum follows Keyed: the mic while transmitting, RX otherwise. Any other
@@ -112,7 +112,7 @@ public sealed class Session : IDisposable
         Diag.Error += OnDiagError;
         // A saved joystick and button restore that exact binding. With none saved, any joystick's
         // button counts as PTT.
-        if (PttConfig.LoadSaved() is var b && b != null) { Ptt.JoyId = b.Value.joy; Ptt.JoyButton = b.Value.btn; }
+        if (PttConfig.LoadSaved() is var b && b != null) { Ptt.JoyId = b.Value.id; Ptt.JoyButton = b.Value.button; }
         else Ptt.AnyJoystick = true;
         // Network changes (DHCP renewals, Wi-Fi flaps, waking from sleep) should end
         // a reconnect wait at once rather than waiting out the backoff (fix #97).
@@ -323,7 +323,7 @@ public sealed class Session : IDisposable
             RegisterSecret(p.Secret);
             // The user agent is the client name with spaces removed, a slash, the version, then
             // "(Windows)". TestHttp replaces the portal connection in tests.
-            var http = TestHttp?.Invoke() ?? new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", connectTimeoutMs: 10000);
+            var http = TestHttp?.Invoke() ?? new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", timeoutMs: 10000);
             var wt = new WtAuth(http, s.EnsureClientId(), Log, TestToday);
             // The node's own address goes to the portal only when the target is that
             // node: art must equal the requesting address (fix #95).
@@ -337,7 +337,7 @@ public sealed class Session : IDisposable
         if (p.IsNodeMode)
         {
             RegisterSecret(p.Secret);
-            var http = TestHttp?.Invoke() ?? new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", connectTimeoutMs: 10000);
+            var http = TestHttp?.Invoke() ?? new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", timeoutMs: 10000);
             nodePlan = new NodePlan(p.Node, p.Secret, http, ClientName + " " + ClientVersion + " (Windows)", Log, 0, TestProbe, TestLookup);
             nodeTarget = typedTarget; nodeHttp = http;
             // Written after MonitorOnly can be evaluated, since that depends on nodePlan being set
@@ -527,8 +527,8 @@ public sealed class Session : IDisposable
             var sessionCall = new IaxCall(opts, Log) { Rx = rx };
             call = sessionCall;
             // New analyzers every try, so a reconnect starts with an empty display.
-            RxSpec = new SpectrumAnalyzer(160, minHz: 100, maxHz: 4000);
-            MicSpec = new SpectrumAnalyzer(160, minHz: 100, maxHz: 4000);
+            RxSpec = new SpectrumAnalyzer(160, fMin: 100, fMax: 4000);
+            MicSpec = new SpectrumAnalyzer(160, fMin: 100, fMax: 4000);
             rx.OnFrame = f => RxSpec.Push(f);
             rx.Start();
             cts = new CancellationTokenSource();
@@ -616,7 +616,7 @@ public sealed class Session : IDisposable
             }
             // On a reconnect, HoldOffUntilRelease stops a footswitch still held from before the
             // drop from keying the new call.
-            tx = new TxController(sessionCall, mic, rx, Ptt, 100, blockWhenLinked: !s.BlockWhenLinked, timeout: s.TxTimeout, onLog: Log)
+            tx = new TxController(sessionCall, mic, rx, Ptt, 100, blockWhenLinked: s.BlockWhenLinked, timeout: s.TxTimeout, onLog: Log)
             { GainDb = s.MicGainDb, LowCutHz = s.LowCutHz, HoldOffUntilRelease = reconnecting };
             // Cleared so the catch block can't dispose a mic the TxController now disposes.
             mic = null; // owned by the TxController now

@@ -9,14 +9,6 @@ using System.Text.Json;
 
 namespace IaxTest;
 
-/// Which authentication flow to drive.
-public enum WtMethod
-{
-    Auto,
-    AppAuth,
-    Legacy,
-}
-
 public static class WtMethods
 {
     /// <summary>
@@ -53,11 +45,11 @@ public static class WtMethods
 
 /// Thrown when the node cannot be reached or has refused the login. Carries
 /// the reason in plain terms.
-public sealed class WtAuthException(string message, bool stop = false)
+public sealed class WtAuthException(string message, bool definitive = false)
     : Exception(message)
 {
     /// True for failures that retrying won't fix.
-    public bool Stop { get; } = stop;
+    public bool Stop { get; } = definitive;
 }
 
 /// A calling name, the method it was issued under, and its secret.
