@@ -5,7 +5,7 @@
  * move each one, so tests can run it on free loopback ports:
  *   --iax 127.0.0.1:4569  --ami 127.0.0.1:5038  --dns 127.0.0.1:53  --https 127.0.0.1:443
  *   --check 127.0.0.2:4569  --log FILE  --cert FILE (the certificate, PEM)  --world FILE
- * Once everything listens it logs a line starting "ready", then runs until it is stopped.
+ * Once everything listens it logs a line starting "ready", then runs until it is stopped (SIGTERM).
  */
 using System.Net;
 
@@ -43,11 +43,12 @@ public static class Program
         var check = new AddressCheck(checkAt);
         var ami = new AmiServer(amiAt, world, iax);
         var cert = WebServices.MakeCertificate(opt["cert"]);
-        await new WebServices(world).StartAsync(httpsAt, cert);
+        var stopped = await new WebServices(world).StartAsync(httpsAt, cert);
         iax.Start(); dns.Start(); check.Start(); ami.Start();
         NetLog.Line("NET", $"ready: IAX2 udp {iaxAt}, AMI tcp {amiAt}, DNS udp {dnsAt}, HTTPS tcp {httpsAt}, address check udp {checkAt}; "
             + $"certificate {opt["cert"]}; world {opt["world"]}");
-        await Task.Delay(Timeout.Infinite);
+        await stopped;
+        NetLog.Line("NET", "stopped");
         return 0;
     }
 }

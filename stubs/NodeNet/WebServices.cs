@@ -17,6 +17,7 @@ using IaxTest;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace NodeNet;
@@ -47,7 +48,9 @@ public sealed class WebServices
         return cert;
     }
 
-    public async Task StartAsync(IPEndPoint at, X509Certificate2 cert)
+    /// <summary>Starts listening; the returned task ends when the process is told to stop
+    /// (SIGTERM, Ctrl+C).</summary>
+    public async Task<Task> StartAsync(IPEndPoint at, X509Certificate2 cert)
     {
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
@@ -55,6 +58,7 @@ public sealed class WebServices
         var app = b.Build();
         app.Run(HandleAsync);
         await app.StartAsync();
+        return app.WaitForShutdownAsync();
     }
 
     private async Task HandleAsync(HttpContext ctx)
