@@ -122,6 +122,7 @@ static uint32_t openDev(void **h, uint32_t id, const WAVEFORMATEX *fmt, int out)
     pthread_condattr_init(&ca);
     pthread_condattr_setclock(&ca, CLOCK_MONOTONIC);
     pthread_cond_init(&d->cv, &ca);
+    pthread_condattr_destroy(&ca);
     pthread_mutex_init(&d->mu, NULL);
     pthread_create(&d->thread, NULL, run, d);
     *h = d;

@@ -55,10 +55,14 @@ public class WinMmTests
         SetEnv("WINMM_STUB_JOYSTICK", joy, 1);
         Assert.Null(Joystick.Buttons(0));
 
-        File.WriteAllText(joy, "1");   // button 0 already held: not a press
-        var learn = Task.Run(() => Joystick.Learn(3000, () => false));
-        await Task.Delay(100);
-        File.WriteAllText(joy, "5");
-        Assert.Equal((0, 2), await learn);
+        try
+        {
+            File.WriteAllText(joy, "1");   // button 0 already held: not a press
+            var learn = Task.Run(() => Joystick.Learn(3000, () => false));
+            await Task.Delay(100);
+            File.WriteAllText(joy, "5");
+            Assert.Equal((0, 2), await learn);
+        }
+        finally { File.Delete(joy); }   // unplugged again for the tests after this one
     }
 }
