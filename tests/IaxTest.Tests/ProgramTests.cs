@@ -1,0 +1,87 @@
+/*
+ * The start's own wiring, where a job runs through it: a heard mic test unlocks keying, a learned
+ * footswitch is saved, the typed line answers the other-device question, and a new user's slips
+ * get the command list or what to set.
+ */
+using System.Runtime.InteropServices;
+
+namespace IaxTest.Tests;
+
+public class ProgramTests
+{
+    [DllImport("libc", EntryPoint = "setenv")] private static extern int SetEnv(string name, string value, int overwrite);
+
+    private static (Program start, Session session, AppSettings settings, StringWriter output) Start()
+    {
+        var settings = new AppSettings();
+        var session = new Session();
+        var output = new StringWriter();
+        return (new Program(session, settings, null, output), session, settings, output);
+    }
+
+    [Fact]
+    public async Task HeardMicTestUnlocksKeyingAndIsSaved()
+    {
+        var wav = Path.Combine(TestHome.Root, "voice.wav");
+        using (var w = new WavWriter(wav))
+            w.Write(Enumerable.Range(0, 8000 * 3).Select(i => (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 8000))).ToArray());
+        SetEnv("WINMM_STUB_MIC", wav, 1);
+        var (start, session, settings, output) = Start();
+        using (session)
+        {
+            Assert.True(await start.RunAsync("mictest 2"));
+            Assert.Contains("Mic test: speech", output.ToString());
+            Assert.True(settings.MicTestDone);
+            Assert.True(AppSettings.Load().MicTestDone);
+        }
+        SetEnv("WINMM_STUB_MIC", "", 1);
+    }
+
+    [Fact]
+    public async Task LearnedFootswitchIsSavedAndUsed()
+    {
+        var joystick = Path.Combine(TestHome.Root, "joystick.txt");
+        File.WriteAllText(joystick, "0");
+        SetEnv("WINMM_STUB_JOYSTICK", joystick, 1);
+        var (start, session, _, _) = Start();
+        try
+        {
+            var learn = Task.Run(() => start.RunAsync("learn"));
+            await Task.Delay(300);
+            File.WriteAllText(joystick, "8");
+            await learn;
+            Assert.Equal((0, 3), PttConfig.LoadSaved());
+            Assert.Equal((false, 0, 3), (session.Ptt.AnyJoystick, session.Ptt.JoyId, session.Ptt.JoyButton));
+        }
+        finally { File.Delete(joystick); session.Dispose(); }
+    }
+
+    [Fact]
+    public async Task TypedLineAnswersTheOtherDeviceQuestion()
+    {
+        var (start, session, _, output) = Start();
+        using (session)
+        {
+            var asked = Task.Run(() => session.ConfirmOtherDevice!("Another device holds the node. Go ahead?"));
+            Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Go ahead? (y/n)"), 2000));
+            await start.RunAsync("y");
+            Assert.True(await asked);
+        }
+    }
+
+    [Fact]
+    public async Task NewUserSlipsGetTheListOrWhatToSet()
+    {
+        var (start, session, _, output) = Start();
+        using (session)
+        {
+            await start.RunAsync("conect");
+            Assert.Contains("Commands: profiles", output.ToString());
+            await start.RunAsync("connect 2000");
+            Assert.Contains("No profile: add one under Profiles in", output.ToString());
+            await start.RunAsync("dtmf 123");
+            start.Tick();
+            Assert.Contains("DTMF: not connected.", output.ToString());
+        }
+    }
+}
