@@ -135,16 +135,15 @@ public sealed class TxController : IDisposable
             if (Keyed)
             {
                 long keyedMs = now - keyedAtMs;
-                bool timedOut = timeout > 0 && keyedMs >= timeout * 1000L;
                 string? why = call.Ended.Task.IsCompleted ? "the call ended"
                     : call.SilentMs >= NodeSilentMs ? $"nothing heard from the node for {call.SilentMs / 1000} s"
                     : now - lastFrameMs >= MicStalledMs ? "the mic stopped sending audio"
-                    : timedOut ? $"TX timeout ({timeout} s). Release PTT and press again to carry on"
                     : null;
-                if (why != null)
+                if (why != null) up = Unkey(why);
+                else if (timeout > 0 && keyedMs >= timeout * 1000L)
                 {
-                    if (timedOut) Timeouts++;
-                    up = Unkey(why);
+                    Timeouts++;
+                    up = Unkey($"TX timeout ({timeout} s). Release PTT and press again to carry on");
                 }
                 else if (timeout > 10 && !warned && keyedMs >= (timeout - 10) * 1000L)
                 {
