@@ -48,7 +48,8 @@ public class ProgramTests
         {
             var learn = Task.Run(() => start.RunAsync("learn"));
             await Task.Delay(300);
-            File.WriteAllText(joystick, "8");
+            File.WriteAllText(joystick + ".new", "8");   // whole at once: a half-written file reads as no buttons
+            File.Move(joystick + ".new", joystick, true);
             await learn;
             Assert.Equal((0, 3), PttConfig.LoadSaved());
             Assert.Equal((false, 0, 3), (session.Ptt.AnyJoystick, session.Ptt.JoyId, session.Ptt.JoyButton));

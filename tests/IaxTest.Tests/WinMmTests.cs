@@ -59,8 +59,9 @@ public class WinMmTests
         {
             File.WriteAllText(joy, "1");   // button 0 already held: not a press
             var learn = Task.Run(() => Joystick.Learn(3000, () => false));
-            await Task.Delay(100);
-            File.WriteAllText(joy, "5");
+            await Task.Delay(300);
+            File.WriteAllText(joy + ".new", "5");   // whole at once: a half-written file reads as no buttons
+            File.Move(joy + ".new", joy, true);
             Assert.Equal((0, 2), await learn);
         }
         finally { File.Delete(joy); }   // unplugged again for the tests after this one
