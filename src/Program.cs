@@ -43,10 +43,11 @@ public sealed class Program
             return 1;
         }
         var settings = AppSettings.Load();
+        if (!File.Exists(SettingsFile)) settings.Save();   // a file to add profiles to
         var profile = args.Length > 0 ? settings.Profiles.FirstOrDefault(p => p.Name == args[0]) : settings.Profiles.FirstOrDefault();
         using var session = new Session();
         var start = new Program(session, settings, profile, Console.Out);
-        start.Say($"{AppIdentity.Name} {Session.ClientVersion}. Settings: {Path.Combine(AppSettings.Dir, "settings.json")}. " +
+        start.Say($"{AppIdentity.Name} {Session.ClientVersion}. Settings: {SettingsFile}. " +
                   (profile is null ? "No profile: add one under Profiles there." : "Profile: " + profile.Name + "."));
         using var watch = new Timer(_ => start.Tick(), null, 200, 200);
         while (Console.ReadLine() is { } line)
@@ -56,6 +57,8 @@ public sealed class Program
         }
         return 0;
     }
+
+    private static string SettingsFile => Path.Combine(AppSettings.Dir, "settings.json");
 
     private void Say(string text) { lock (output) output.WriteLine(text); }
 
@@ -84,7 +87,7 @@ public sealed class Program
         {
             case "profiles":
                 foreach (var p in settings.Profiles) Say($"{(p == profile ? "*" : " ")} {p.Name}  {Session.ModeBadge(p)}");
-                if (settings.Profiles.Count == 0) Say("No profiles: add one under Profiles in " + Path.Combine(AppSettings.Dir, "settings.json") + ".");
+                if (settings.Profiles.Count == 0) Say("No profiles: add one under Profiles in " + SettingsFile + ".");
                 break;
             case "use":
                 if (settings.Profiles.FirstOrDefault(p => p.Name == arg) is { } chosen) { profile = chosen; Say(Session.ModeDescription(chosen)); }
@@ -100,7 +103,7 @@ public sealed class Program
                 Say("Recording: " + string.Join(" | ", WinMmIn.ListDevices()) + $"  (chosen: {(settings.MicDevice.Length > 0 ? settings.MicDevice : "default")})");
                 break;
             case "connect" or "monitor":
-                if (profile is null) { Say("No profile: add one under Profiles in " + Path.Combine(AppSettings.Dir, "settings.json") + ", then `use NAME`."); break; }
+                if (profile is null) { Say("No profile: add one under Profiles in " + SettingsFile + ", then `use NAME`."); break; }
                 _ = session.ConnectAsync(profile, settings, Playback, Mic, arg, monitorOnly: words[0] == "monitor");
                 break;
             case "disconnect": await session.DisconnectAsync(); break;
