@@ -225,7 +225,7 @@ public sealed class NodeCall
     private void OnVoice(ReadOnlySpan<byte> payload, bool full)
     {
         if (full) fullIn++; else miniIn++;
-        if (node?.Parrot == true && heard.Count < 3000) heard.Add(payload.ToArray());
+        if (node?.Parrot == true) heard.Add(payload.ToArray());
     }
 
     private void OnText(string text)
@@ -301,8 +301,8 @@ public sealed class NodeCall
         }
         if (Ended) return now - endedMs > 5000;
         if (checkAtMs >= 0 && now >= checkAtMs) { checkAtMs = -1; CheckWord(); }
-        if (Up && !Ended && now - lastListMs >= 10000) SendLinkList();
-        if (!Ended && now - lastHeardMs > 30000) { Log("nothing heard for 30 s: call dropped"); End(); }
+        if (Up && now - lastListMs >= 10000) SendLinkList();
+        if (now - lastHeardMs > 30000) { Log("nothing heard for 30 s: call dropped"); End(); }
         return false;
     }
 }

@@ -49,7 +49,7 @@ public class CallingTests
         }
         var log = nn.Log;
         Assert.Contains("MD5 sign-in checked", log);
-        Assert.True(log.IndexOf(": KEY") < log.IndexOf("UNKEY after"));
+        Assert.InRange(log.IndexOf(": KEY"), 0, log.IndexOf("UNKEY after"));
         Assert.InRange(Count(log, @"UNKEY after (\d+) voice frames"), 45, 60);   // 1 s and the tail, 20 ms a frame
     }
 
@@ -83,6 +83,7 @@ public class CallingTests
             await s.ConnectAsync(p, settings, 0, 0, "2001");
             Assert.True(s.Connected, s.StatusText);
             Assert.Contains("127.0.0.9", Assert.Single(asked));
+            await Until(() => !s.LinkedRaw.StartsWith('('), 2000, () => s.LinkedRaw);
             Assert.Equal(61, Session.SplitLinks(s.LinkedRaw).Count);
             Assert.Equal(("2001", 61, false), s.BigHubCheck(settings));
             await nn.Logged("nodes=T2001");
