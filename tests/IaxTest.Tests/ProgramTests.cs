@@ -1,7 +1,7 @@
 /*
- * The start's own wiring, where a job runs through it: a heard mic test unlocks keying, a learned
- * footswitch is saved, the typed line answers the other-device question, and a new user's slips
- * get the command list or what to set.
+ * The start's own wiring, where a job runs through it: one copy at a time, a heard mic test unlocks
+ * keying, a learned footswitch is saved, the typed line answers the other-device question, and a
+ * new user's slips get the command list or what to set.
  */
 using System.Runtime.InteropServices;
 
@@ -17,6 +17,15 @@ public class ProgramTests
         var session = new Session();
         var output = new StringWriter();
         return (new Program(session, settings, null, output), session, settings, output);
+    }
+
+    [Theory]
+    [InlineData(AppIdentity.MutexName)]
+    [InlineData(AppIdentity.IaxDeskMutexName)]
+    public async Task RefusesToStartWhileACopyRuns(string held)
+    {
+        using var other = new Mutex(true, held);
+        Assert.Equal(1, await Program.Main([]));
     }
 
     [Fact]
