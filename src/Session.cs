@@ -1136,9 +1136,10 @@ public sealed class Session : IDisposable
         return d;
     }
     /// <summary>
-    /// Linked nodes that aren't direct links. Clamped at zero when the two lists disagree.
+    /// Linked nodes that aren't direct links. Clamped at zero when the two lists disagree; a note
+    /// in parentheses, such as "(none)", is no links.
     /// </summary>
-    public int BehindCount => Math.Max(0, SplitLinks(LinkedRaw).Count - DirectLinks.Count);
+    public int BehindCount => LinkedRaw.StartsWith('(') ? 0 : Math.Max(0, SplitLinks(LinkedRaw).Count - DirectLinks.Count);
     public async Task AmiLinkAsync(string target, bool monitorOnly)
     {
         var a = ami; var p = Profile;
