@@ -150,6 +150,9 @@ public class CallingTests
             Assert.Equal("TX/RX", s.DirectLinks[1].Mode);
             await s.AmiUnlinkAsync("55553");
             Assert.Equal("2001", Assert.Single(s.DirectLinks).Node);
+            await s.AmiUnlinkAllAsync();
+            Assert.Empty(s.DirectLinks);
+            Assert.Equal(0, s.BehindCount);
         }
         Assert.Contains("Login as \"admin\": accepted", nn.Log);
         Assert.Contains("node 2000 ilink 3 55553: linked", nn.Log);
