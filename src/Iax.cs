@@ -28,12 +28,11 @@ public static class Iax
         [INVAL] = "INVAL", [LAGRQ] = "LAGRQ", [LAGRP] = "LAGRP", [VNAK] = "VNAK", [CALLTOKEN] = "CALLTOKEN",
     };
 
-    /// <summary>"NEW", "CONTROL KEY", "DTMF '5'", "VOICE"; unknown values show as numbers.</summary>
+    /// <summary>"NEW", "CONTROL KEY", "DTMF", "VOICE"; unknown values show as numbers.</summary>
     public static string Name(byte type, byte sub) => (Ft)type switch
     {
         Ft.IAX => Names.TryGetValue(sub, out var n) ? n : $"IAX {sub}",
         Ft.CONTROL => "CONTROL " + (Enum.IsDefined((CtlCode)sub) ? ((CtlCode)sub).ToString() : sub.ToString()),
-        Ft.DTMF or Ft.DTMF_BEGIN => $"{(Ft)type} '{(char)sub}'",
         _ => Enum.IsDefined((Ft)type) ? ((Ft)type).ToString() : $"frame {type}/{sub}",
     };
 }
