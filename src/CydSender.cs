@@ -27,7 +27,7 @@ public sealed class CydSender : IDisposable
     public CydSender(string port, Func<SpectrumAnalyzer> spectrum, Action<string> log)
     {
         this.port = port; this.spectrum = spectrum; this.log = log;
-        Status = "CYD: opening " + port + "...";
+        Status = "opening " + port + "...";
     }
 
     public string Status { get; private set; }
@@ -47,7 +47,7 @@ public sealed class CydSender : IDisposable
             {
                 using var sp = new SerialPort(port, BaudRate) { WriteTimeout = 1000 };
                 sp.Open();
-                Status = "CYD: sending to " + port;
+                Status = "sending to " + port;
                 log($"CYD: sending the spectrum to {port} ({1000 / FrameMs} frames a second).");
                 lastError = "";
                 var clock = Stopwatch.StartNew();
@@ -67,7 +67,7 @@ public sealed class CydSender : IDisposable
             catch (Exception e)
             {
                 if (ct.IsCancellationRequested) break;
-                Status = $"CYD: {port}: {e.Message} Trying again...";
+                Status = $"{port}: {e.Message} Trying again...";
                 // The same failure is logged once, not on every retry.
                 if (e.Message != lastError) log($"CYD: {port}: {e.Message} Trying again every {RetryMs / 1000} s.");
                 lastError = e.Message;
