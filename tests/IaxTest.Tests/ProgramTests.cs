@@ -56,9 +56,12 @@ public class ProgramTests
         try
         {
             var learn = Task.Run(() => start.RunAsync("learn"));
-            await Task.Delay(300);
-            File.WriteAllText(joystick + ".new", "8");   // whole at once: a half-written file reads as no buttons
-            File.Move(joystick + ".new", joystick, true);
+            for (int n = 0; !learn.IsCompleted && n < 50; n++)   // press and release until it is seen
+            {
+                File.WriteAllText(joystick + ".new", n % 2 == 0 ? "8" : "0");   // whole at once: a half-written file reads as no buttons
+                File.Move(joystick + ".new", joystick, true);
+                await Task.Delay(100);
+            }
             await learn;
             Assert.Equal((0, 3), PttConfig.LoadSaved());
             Assert.Equal((false, 0, 3), (session.Ptt.AnyJoystick, session.Ptt.JoyId, session.Ptt.JoyButton));

@@ -58,10 +58,13 @@ public class WinMmTests
         try
         {
             File.WriteAllText(joy, "1");   // button 0 already held: not a press
-            var learn = Task.Run(() => Joystick.Learn(3000, () => false));
-            await Task.Delay(300);
-            File.WriteAllText(joy + ".new", "5");   // whole at once: a half-written file reads as no buttons
-            File.Move(joy + ".new", joy, true);
+            var learn = Task.Run(() => Joystick.Learn(5000, () => false));
+            for (int n = 0; !learn.IsCompleted && n < 50; n++)   // press and release button 2 until it is seen
+            {
+                File.WriteAllText(joy + ".new", n % 2 == 0 ? "5" : "1");   // whole at once: a half-written file reads as no buttons
+                File.Move(joy + ".new", joy, true);
+                await Task.Delay(100);
+            }
             Assert.Equal((0, 2), await learn);
         }
         finally { File.Delete(joy); }   // unplugged again for the tests after this one
