@@ -83,7 +83,8 @@ public sealed class Program
         var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (words.Length == 0) return true;
         string arg = words.Length > 1 ? words[1] : "";
-        switch (words[0].ToLowerInvariant())
+        words[0] = words[0].ToLowerInvariant();
+        switch (words[0])
         {
             case "profiles":
                 foreach (var p in settings.Profiles) Say($"{(p == profile ? "*" : " ")} {p.Name}  {Session.ModeBadge(p)}");

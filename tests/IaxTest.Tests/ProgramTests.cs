@@ -50,7 +50,7 @@ public class ProgramTests
     public async Task LearnedFootswitchIsSavedAndUsed()
     {
         var joystick = Path.Combine(TestHome.Root, "joystick.txt");
-        File.WriteAllText(joystick, "0");
+        File.WriteAllText(joystick, "1");   // button 0 already held: not a press
         SetEnv("WINMM_STUB_JOYSTICK", joystick, 1);
         var (start, session, _, _) = Start();
         try
@@ -58,7 +58,7 @@ public class ProgramTests
             var learn = Task.Run(() => start.RunAsync("learn"));
             for (int n = 0; !learn.IsCompleted && n < 50; n++)   // press and release until it is seen
             {
-                File.WriteAllText(joystick + ".new", n % 2 == 0 ? "8" : "0");   // whole at once: a half-written file reads as no buttons
+                File.WriteAllText(joystick + ".new", n % 2 == 0 ? "9" : "1");   // whole at once: a half-written file reads as no buttons
                 File.Move(joystick + ".new", joystick, true);
                 await Task.Delay(100);
             }
@@ -92,6 +92,8 @@ public class ProgramTests
             Assert.Contains("Commands: profiles", output.ToString());
             await start.RunAsync("connect 2000");
             Assert.Contains("No profile: add one under Profiles in", output.ToString());
+            await start.RunAsync("Secret x");                           // a command typed with capitals
+            Assert.Contains("No profile chosen.", output.ToString());
             await start.RunAsync("dtmf 123");
             start.Tick();
             Assert.Contains("DTMF: not connected.", output.ToString());
