@@ -3,7 +3,8 @@
  * ACK for every frame, reliable frames resent each second until the caller's ISeqno passes them.
  * A NEW from a node's IAX user gets the MD5 challenge, then ACCEPT and ANSWER or REJECT; one from
  * the public app user gets the same challenge, ACCEPT and RINGING, then its caller ID (the sign-in
- * word) is checked against the words the sign-in services issued: ANSWER or HANGUP. A node link
+ * word) is checked against the words the sign-in services issued, and a node that knows only
+ * one service's words hangs up on the other's: ANSWER or HANGUP. A node link
  * (user radio) must come from the address its calling node is registered from. Once up, the node
  * sends its link list as "L ..." text and every 10 s; it logs KEY/UNKEY with the voice frames
  * between, digits, texts and hangups; the parrot sends each transmission back at 20 ms pace.
@@ -167,8 +168,11 @@ public sealed class NodeCall
 
     private void CheckWord()
     {
-        if (net.World.Issued(Caller)) { Log("sign-in word is one the sign-in services issued: ANSWER"); Answer(); return; }
-        Log("sign-in word was never issued: HANGUP");
+        var by = net.World.Issuer(Caller);
+        if (by != null && (node!.SignInWords.Length == 0 || node.SignInWords == by))
+        { Log("sign-in word is one the sign-in services issued: ANSWER"); Answer(); return; }
+        Log(by == null ? "sign-in word was never issued: HANGUP"
+            : $"sign-in word is from {by} sign-in, and this node knows only {node!.SignInWords} words: HANGUP");
         SendReliable((byte)Ft.IAX, Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Sign-in refused").ToArray());
         End();
     }

@@ -103,7 +103,7 @@ public sealed class WebServices
         NetLog.Line("WEB", $"app sign-in for {user} (client {(string?)j["client-id"]}): {(account != null ? "accepted, token issued" : "refused")}");
         if (account == null) return (200, "{\"status\":false,\"auth-token\":null}");
         var token = World.Fresh();
-        world.Issue($"{token}/{account}");
+        world.Issue($"{token}/{account}", "app");
         return (200, $"{{\"status\":true,\"auth-token\":\"{token}\"}}");
     }
 
@@ -125,7 +125,7 @@ public sealed class WebServices
         NetLog.Line("WEB", $"transceiver page for node {rq.Query["node"]}: {(account != null ? "token issued to " + account : "no valid session, login form")}");
         if (account == null) return (200, LoginForm);
         var token = World.Fresh();
-        world.Issue(token);
+        world.Issue(token, "portal");
         return (200, $"<html><body>\n<form id=\"wt\">\n<input type=\"hidden\" name=\"callingName\" value=\"{token}\">\n"
             + $"<input type=\"hidden\" name=\"node\" value=\"{HttpUtility.HtmlEncode(rq.Query["node"])}\">\n</form>\n</body></html>\n");
     }

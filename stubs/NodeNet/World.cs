@@ -1,9 +1,9 @@
 /*
  * STAND-IN for the node network: what NodeNet knows. It reads world.json (the nodes it serves, the
  * node passwords, the portal accounts, the links in place at start) and keeps what happens while
- * it runs: the directory's registrations, the sign-in words and portal sessions it has issued,
- * and the links between nodes. Every node's link list is worked out from those links. Changed
- * fires after every change to them, outside the lock.
+ * it runs: the directory's registrations, the sign-in words it has issued (and which service
+ * issued each), the portal sessions and the links between nodes. Every node's link list is
+ * worked out from those links. Changed fires after every change to them, outside the lock.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -13,9 +13,10 @@ namespace NodeNet;
 
 public sealed class World
 {
-    /// <summary>A node NodeNet serves or knows from world.json.</summary>
+    /// <summary>A node NodeNet serves or knows from world.json. SignInWords: the one service
+    /// ("app" or "portal") whose sign-in words the node knows; empty for both.</summary>
     public sealed record Node(string Number, Dictionary<string, string> IaxUsers, string AmiUser, string AmiSecret,
-        bool AppCalls, bool NodeLinks, bool Parrot, int LinksFromRegisteredS, string Password)
+        bool AppCalls, bool NodeLinks, bool Parrot, int LinksFromRegisteredS, string Password, string SignInWords)
     {
         public bool Served => IaxUsers.Count > 0 || AppCalls || NodeLinks;
     }
@@ -30,7 +31,7 @@ public sealed class World
     private readonly Dictionary<string, Node> nodes = new();
     private readonly Dictionary<string, string> accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Reg> regs = new();
-    private readonly HashSet<string> words = new();
+    private readonly Dictionary<string, string> words = new();
     private readonly Dictionary<string, string> sessions = new();
     private readonly List<Link> links = new();
 
@@ -48,7 +49,7 @@ public sealed class World
                 j!["iaxUsers"]?.AsObject().ToDictionary(u => u.Key, u => (string)u.Value!) ?? new(),
                 (string?)j["ami"]?["user"] ?? "", (string?)j["ami"]?["secret"] ?? "",
                 (bool?)j["appCalls"] ?? false, (bool?)j["nodeLinks"] ?? false, (bool?)j["parrot"] ?? false,
-                (int?)j["linksFromRegisteredS"] ?? 0, (string?)j["password"] ?? "");
+                (int?)j["linksFromRegisteredS"] ?? 0, (string?)j["password"] ?? "", (string?)j["signInWords"] ?? "");
             nodes[num] = n;
             if (n.Served) regs[num] = new Reg(iax.Address, iax.Port, now.AddHours(-1), now);
             if ((string?)j["registeredFrom"] is { } from)
@@ -85,10 +86,12 @@ public sealed class World
 
     public static string Fresh() => Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
 
-    /// <summary>Remembers a sign-in word a node will be shown as a caller ID.</summary>
-    public void Issue(string word) { lock (gate) words.Add(word); }
+    /// <summary>Remembers a sign-in word a node will be shown as a caller ID, and the service
+    /// ("app" or "portal") that issued it.</summary>
+    public void Issue(string word, string by) { lock (gate) words[word] = by; }
 
-    public bool Issued(string word) { lock (gate) return words.Contains(word); }
+    /// <summary>The service that issued the word, or null for a word never issued.</summary>
+    public string? Issuer(string word) { lock (gate) return words.GetValueOrDefault(word); }
 
     public string NewSession(string account) { var id = Fresh(); lock (gate) sessions[id] = account; return id; }
 
