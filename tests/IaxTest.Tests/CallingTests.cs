@@ -1,7 +1,7 @@
 /*
  * The calling jobs through Session, as the start joins it, against NodeNet (the node-network
  * stand-in) run on free loopback ports: the test devices ToneMicIn and NullAudioOut, the test
- * script as the only PTT, and NodeNet's log showing the node's side.
+ * script or the on-screen button as the only PTT, and NodeNet's log showing the node's side.
  */
 using System.Text.RegularExpressions;
 
@@ -9,7 +9,7 @@ namespace IaxTest.Tests;
 
 public class CallingTests
 {
-    private static (Session, AppSettings) NewSession(params (double s, double e)[] script)
+    internal static (Session, AppSettings) NewSession(params (double s, double e)[] script)
     {
         var s = new Session(_ => new NullAudioOut(), _ => new ToneMicIn());
         s.Ptt.AnyJoystick = false;
@@ -17,13 +17,13 @@ public class CallingTests
         return (s, new AppSettings { HotkeyF12 = false, MicTestDone = true });
     }
 
-    private static NodeProfile OwnNode(NodeNetProcess nn) => new()
+    internal static NodeProfile OwnNode(NodeNetProcess nn) => new()
     {
         Name = "own", Host = "127.0.0.1", Port = nn.Iax, Node = "2000", User = "iaxrpt", CallerId = "n0call",
         Secret = "iax-pass", AmiUser = "admin", AmiSecret = "ami-pass", AmiPort = nn.Ami,
     };
 
-    private static async Task Until(Func<bool> done, int ms, Func<string> why)
+    internal static async Task Until(Func<bool> done, int ms, Func<string> why)
     {
         for (var t = 0; !done(); t += 50)
         {
@@ -31,6 +31,8 @@ public class CallingTests
             await Task.Delay(50);
         }
     }
+
+    private static NodeProfile AppProfile => new() { Name = "app", Kind = "appauth", CallerId = "n0call", Secret = "portal-pass" };
 
     private static int Count(string text, string pattern) => int.Parse(Regex.Match(text, pattern).Groups[1].Value);
 
@@ -44,6 +46,8 @@ public class CallingTests
             await s.ConnectAsync(OwnNode(nn), settings, 0, 0);
             Assert.True(s.Connected, s.StatusText);
             await nn.Logged("UNKEY after");
+            Assert.Equal("high", s.LastTxVerdict);                        // the 10000 sine: -13.3 dBFS
+            Assert.Contains(s.LogLines, l => l.Contains("  TX 1.") && l.Contains("(high)"));
             await s.DisconnectAsync();
             await nn.Logged("caller hung up");
         }
@@ -60,14 +64,53 @@ public class CallingTests
         var (s, settings) = NewSession((0.3, 1.3));
         using (s)
         {
-            var p = new NodeProfile { Name = "app", Kind = "appauth", CallerId = "n0call", Secret = "portal-pass" };
-            await s.ConnectAsync(p, settings, 0, 0, "55553");
+            await s.ConnectAsync(AppProfile, settings, 0, 0, "55553");
             Assert.True(s.Connected, s.StatusText);
             await nn.Logged("parrot: played back");
             await Until(() => Count(s.RxCounters, @"recv=(\d+)") >= 45, 3000, () => s.RxCounters);
         }
         Assert.Contains("app sign-in for N0CALL", nn.Log);
         Assert.Contains("sign-in word is one the sign-in services issued", nn.Log);
+    }
+
+    [Fact]
+    public async Task AppSignInHungUpDuringTheCheckRetriesOnceWithTheLegacyLogin()
+    {
+        using var nn = NodeNetProcess.Start();
+        Session.TestToday = () => WtDates.AppAuthStart;                  // Automatic: App Authentication, then the legacy login
+        var (s, settings) = NewSession();
+        using (s)
+        {
+            await s.ConnectAsync(AppProfile, settings, 0, 0, "2003");
+            Assert.True(s.Connected, s.StatusText);
+            Assert.Contains(s.LogLines, l => l.Contains("ended the call during sign-in (App Authentication); trying Legacy WT login once."));
+            Assert.Contains(s.LogLines, l => l.Contains("Signed in: node 2003"));
+        }
+        var log = nn.Log;
+        Assert.InRange(log.IndexOf("sign-in word is from app sign-in"), 0, log.IndexOf("sign-in word is one the sign-in services issued"));
+    }
+
+    [Fact]
+    public async Task EachConnectionLogsToAFileOfItsOwnWithSecretsRedacted()
+    {
+        using var nn = NodeNetProcess.Start();
+        var logs = Path.Combine(AppSettings.Dir, "logs");
+        var before = Directory.Exists(logs) ? Directory.GetFiles(logs) : [];
+        var (s, settings) = NewSession();
+        using (s)
+        {
+            await s.ConnectAsync(OwnNode(nn), settings, 0, 0);
+            await s.DisconnectAsync();
+            await Task.Delay(1000);                                      // the file is named to the second
+            await s.ConnectAsync(AppProfile, settings, 0, 0, "55553");
+            Assert.True(s.Connected, s.StatusText);
+            await s.DisconnectAsync();
+        }
+        var files = Directory.GetFiles(logs).Except(before).Select(File.ReadAllText).ToList();
+        Assert.Equal(2, files.Count);
+        var token = Regex.Match(nn.Log, @"caller ID ""(\w+)/N0CALL""").Groups[1].Value;
+        foreach (var secret in new[] { "iax-pass", "portal-pass", token }) Assert.All(files, f => Assert.DoesNotContain(secret, f));
+        Assert.Single(files, f => f.Contains("caller ID '<token>/N0CALL'"));
     }
 
     [Fact]
@@ -98,17 +141,24 @@ public class CallingTests
     }
 
     [Fact]
-    public async Task LostLinkReconnects()
+    public async Task LostLinkReconnectsAndHoldsOffAKeyStillHeld()
     {
         using var nn = NodeNetProcess.Start();
-        var (s, settings) = NewSession((3, 3.5));
+        var (s, settings) = NewSession();
         using (s)
         {
             await s.ConnectAsync(OwnNode(nn), settings, 0, 0);
             Assert.True(s.Connected, s.StatusText);
             nn.Restart();                                    // the node forgets the call; the key-up finds it gone
+            s.Ptt.GuiDown = true;
             await Until(() => s.LogLines.Any(l => l.Contains("Reconnected after")), 10000, () => string.Join("\n", s.LogLines));
             Assert.True(s.Connected, s.StatusText);
+            await Task.Delay(300);
+            Assert.False(s.Keyed);                           // held through the drop: no key-up until it is released
+            s.Ptt.GuiDown = false;
+            await Task.Delay(100);
+            s.Ptt.GuiDown = true;
+            await Until(() => s.Keyed, 1000, () => "a fresh press didn't key");
         }
         Assert.Contains("CONTROL KEY from 127.0.0.1", nn.Log);
         Assert.Contains("which no node here has: INVAL", nn.Log);

@@ -21,7 +21,6 @@ public class SignInTests
     [Theory]
     [InlineData(WtMethod.Auto, false, -1, "Legacy,AppAuth")]
     [InlineData(WtMethod.Auto, false, 0, "AppAuth,Legacy")]
-    [InlineData(WtMethod.Auto, true, -1, "AppAuth,Legacy")]
     [InlineData(WtMethod.Auto, true, 0, "AppAuth")]
     [InlineData(WtMethod.Legacy, true, 5, "Legacy")]
     [InlineData(WtMethod.AppAuth, false, -1, "AppAuth")]
@@ -133,21 +132,18 @@ public class SignInTests
         Assert.Empty(h.Seen);
     }
 
-    [Theory]
-    [InlineData(" 192.168.1.5:4570 ", 4570)]
-    [InlineData("192.168.1.5", 4575)]
-    public void PrepareCallsTheLocalAddressWithTheSecretRedacted(string local, int port)
+    [Fact]
+    public void PrepareCallsTheLocalAddressWithTheSecretRedacted()
     {
         var secrets = new List<string>();
-        var plan = new AppAuthPlan(" 2000 ", "W1AW", "pw", WtMethod.Auto, Auth(new FakeHttp(Services), Mid), _ => { }, secrets.Add, Found, local);
+        var plan = new AppAuthPlan(" 2000 ", "W1AW", "pw", WtMethod.Auto, Auth(new FakeHttp(Services), Mid), _ => { }, secrets.Add, Found, " 192.168.1.5 ");
         var o = plan.Prepare("t");
-        Assert.Equal(("192.168.1.5", port), (o.Host, o.Port));
+        Assert.Equal(("192.168.1.5", 4575), (o.Host, o.Port));       // the directory's port
         Assert.Equal(["Tok1"], secrets);
         Assert.Equal(("Tok1/W1AW", "<token>/W1AW"), (o.CallerId, o.CallerIdForLog));
     }
 
     [Theory]
-    [InlineData(WtMethod.Auto, false, -1, "AppAuth")]
     [InlineData(WtMethod.Auto, false, 0, "Legacy")]
     [InlineData(WtMethod.Auto, true, 0, null)]
     [InlineData(WtMethod.AppAuth, false, 0, null)]

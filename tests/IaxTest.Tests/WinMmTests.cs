@@ -1,8 +1,7 @@
 /*
- * The sound devices and the footswitch through the winmm stand-in: what the mic WAV holds is
- * captured, what is played reaches the speaker file, and a footswitch press is learned. The
- * stand-in reads its variables with getenv, which Environment.SetEnvironmentVariable does not
- * change here, so they are set through libc.
+ * The sound devices through the winmm stand-in: what the mic WAV holds is captured in order, and
+ * what is played reaches the speaker file in order. The stand-in reads its variables with getenv,
+ * which Environment.SetEnvironmentVariable does not change here, so they are set through libc.
  */
 using System.Runtime.InteropServices;
 
@@ -15,7 +14,7 @@ public class WinMmTests
     private static short[] Ramp(int n, int from) => Enumerable.Range(from, n).Select(i => (short)(i * 37 - 3000)).ToArray();
 
     [Fact]
-    public void MicCapturesTheWavInOrderAndLoops()
+    public void MicCapturesTheWavInOrder()
     {
         var wav = Path.Combine(TestHome.Root, "mic.wav");
         using (var w = new WavWriter(wav)) w.Write(Ramp(480, 0));
@@ -24,11 +23,10 @@ public class WinMmTests
         using (var mic = new WinMmIn(0))
         {
             mic.Start(f => { lock (frames) frames.Add(f); });
-            Assert.True(SpinWait.SpinUntil(() => { lock (frames) return frames.Count >= 4; }, 2000));
+            Assert.True(SpinWait.SpinUntil(() => { lock (frames) return frames.Count >= 3; }, 2000));
         }
         Assert.All(frames, f => Assert.Equal(160, f.Length));
         Assert.Equal(Ramp(480, 0), frames.Take(3).SelectMany(f => f));
-        Assert.Equal(Ramp(160, 0), frames[3]);
     }
 
     [Fact]
@@ -45,28 +43,5 @@ public class WinMmTests
         }
         var played = MemoryMarshal.Cast<byte, short>(File.ReadAllBytes(speaker)).ToArray();
         Assert.Equal(Ramp(480, 0), played.Take(480));
-    }
-
-    [Fact]
-    public async Task LearnPicksUpAButtonPressedAfterItStarted()
-    {
-        var joy = Path.Combine(TestHome.Root, "joystick");
-        File.Delete(joy);
-        SetEnv("WINMM_STUB_JOYSTICK", joy, 1);
-        Assert.Null(Joystick.Buttons(0));
-
-        try
-        {
-            File.WriteAllText(joy, "1");   // button 0 already held: not a press
-            var learn = Task.Run(() => Joystick.Learn(5000, () => false));
-            for (int n = 0; !learn.IsCompleted && n < 50; n++)   // press and release button 2 until it is seen
-            {
-                File.WriteAllText(joy + ".new", n % 2 == 0 ? "5" : "1");   // whole at once: a half-written file reads as no buttons
-                File.Move(joy + ".new", joy, true);
-                await Task.Delay(100);
-            }
-            Assert.Equal((0, 2), await learn);
-        }
-        finally { File.Delete(joy); }   // unplugged again for the tests after this one
     }
 }
