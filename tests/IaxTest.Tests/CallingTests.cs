@@ -32,6 +32,8 @@ public class CallingTests
         }
     }
 
+    internal static NodeProfile PcNode => new() { Name = "pc", Kind = "node", Node = "1999", Secret = "node-pass" };
+
     private static NodeProfile AppProfile => new() { Name = "app", Kind = "appauth", CallerId = "n0call", Secret = "portal-pass" };
 
     private static int Count(string text, string pattern) => int.Parse(Regex.Match(text, pattern).Groups[1].Value);
@@ -122,8 +124,7 @@ public class CallingTests
         using (s)
         {
             s.ConfirmOtherDevice = q => { asked.Add(q); return true; };
-            var p = new NodeProfile { Name = "pc", Kind = "node", Node = "1999", Secret = "node-pass" };
-            await s.ConnectAsync(p, settings, 0, 0, "2001");
+            await s.ConnectAsync(PcNode, settings, 0, 0, "2001");
             Assert.True(s.Connected, s.StatusText);
             Assert.Contains("127.0.0.9", Assert.Single(asked));
             await Until(() => !s.LinkedRaw.StartsWith('('), 2000, () => s.LinkedRaw);

@@ -47,7 +47,7 @@ public class TxTests
         using (s)
         {
             if (why == "monitor")
-                await s.ConnectAsync(new NodeProfile { Name = "pc", Kind = "node", Node = "1999", Secret = "node-pass" }, settings, 0, 0, "2001", monitorOnly: true);
+                await s.ConnectAsync(CallingTests.PcNode, settings, 0, 0, "2001", monitorOnly: true);
             else await s.ConnectAsync(CallingTests.OwnNode(nn), settings, 0, 0);
             Assert.True(s.Connected, s.StatusText);
             await CallingTests.Until(() => !s.LinkedRaw.StartsWith('('), 2000, () => s.LinkedRaw);
