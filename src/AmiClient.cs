@@ -106,14 +106,16 @@ public sealed class AmiClient : IDisposable
         await one.WaitAsync();
         try
         {
-            int id = Interlocked.Increment(ref actionId);
+            string mine = $"allstardesktop{Interlocked.Increment(ref actionId)}";
+            // A reply that names another action's ID answers an earlier one whose deadline ran out.
+            bool Other(string l) => l.StartsWith("ActionID:", StringComparison.OrdinalIgnoreCase) && l[9..].Trim() != mine;
             // The header block ends with a blank line, two CRLFs in a row, which is what marks the
             // end of an action.
-            byte[] data = Encoding.ASCII.GetBytes(headers + $"ActionID: allstardesktop{id}\r\n\r\n");
+            byte[] data = Encoding.ASCII.GetBytes(headers + $"ActionID: {mine}\r\n\r\n");
             await stream.WriteAsync(data);
 
             // Read to the end of this action's response, skipping any events
-            // that arrive on this socket in between.
+            // that arrive on this socket in between, and any late reply to an earlier action.
             var lines = new List<string>();
             string message = "";
             while (true)
@@ -133,6 +135,7 @@ public sealed class AmiClient : IDisposable
 
                 lines.Clear();
                 message = "";
+                bool other = false;
                 // The first line decides the shape of the reply: Follows brings a free-form body
                 // closed by --END COMMAND--, and anything else is key: value headers.
                 bool follows = line.StartsWith("Response: Follows", StringComparison.OrdinalIgnoreCase);
@@ -146,6 +149,7 @@ public sealed class AmiClient : IDisposable
                     {
                         line = await ReadLineAsync(timeoutMs);
                         if (line == null) break;
+                        other |= Other(line);
                         // line[7..] drops the seven characters of "Output:", so "Output:  Usage:
                         // x" becomes "Usage: x" once TrimStart has run.
                         if (line.StartsWith("Output:", StringComparison.OrdinalIgnoreCase))
@@ -154,6 +158,7 @@ public sealed class AmiClient : IDisposable
                             message = line[8..].Trim();
                         else if (line.Length == 0) break;
                     }
+                    if (other) continue;
                     // A usage text in the output means the command wasn't
                     // accepted, even if the response claimed success.
                     if (ok && lines.Any(o =>
@@ -168,6 +173,7 @@ public sealed class AmiClient : IDisposable
                 {
                     line = await ReadLineAsync(timeoutMs);
                     if (line == null) break;
+                    other |= Other(line);
                     if (line.Contains("--END COMMAND--"))
                     {
                         // The body can arrive glued to its delimiters' lines
@@ -187,7 +193,10 @@ public sealed class AmiClient : IDisposable
                         continue;
                     lines.Add(line);
                 }
-                return (true, lines, message);
+                if (other) continue;
+                // A usage text is a refusal here too, as an old server's rejected command gives.
+                return (!lines.Any(o => o.StartsWith("Usage:", StringComparison.OrdinalIgnoreCase)),
+                        lines, message);
             }
         }
         catch (Exception ex) { return (false, new(), ex.Message); }

@@ -66,7 +66,7 @@ public sealed class SpectrumAnalyzer {
     /// between bin centers; wider bands take their loudest bin.</summary>
     public void Push(short[] frame) {
         double sq = 0, dev = 0; int peak = 0;
-        foreach (short s in frame) { ring[ringPos] = s; ringPos = (ringPos + 1) % FftSize; sq += (double)s * s; int a = Math.Abs(s); if (a > peak) peak = a; }
+        foreach (short s in frame) { ring[ringPos] = s; ringPos = (ringPos + 1) % FftSize; sq += (double)s * s; int a = Math.Abs((int)s); if (a > peak) peak = a; }
         double rms = Math.Sqrt(sq / frame.Length); dev = peak;
         RmsDb = rms < 1 ? -120 : 20 * Math.Log10(rms / 32768);
         PeakDb = dev < 1 ? -120 : 20 * Math.Log10(dev / 32768);

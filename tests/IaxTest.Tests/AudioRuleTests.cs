@@ -63,6 +63,8 @@ public class AudioRuleTests
         Assert.InRange(1000, lo - 16, hi + 16);
         Assert.InRange(sa.Raw[k], -7, -5);
         Assert.InRange(sa.RmsDb, -9.5, -8.5);
+        sa.Push(Enumerable.Repeat(short.MinValue, 160).ToArray());
+        Assert.Equal(0, sa.PeakDb);
     }
 
     [Fact]

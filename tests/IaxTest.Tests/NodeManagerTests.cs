@@ -1,6 +1,6 @@
 /*
  * The node manager's rules: which `rpt lstats` lines are links, a usage text that means a command
- * was refused, events and glued end markers in replies (against a scripted manager on a free
+ * was refused, events, glued end markers and late replies (against a scripted manager on a free
  * loopback port), and the link list and device name rules beside them.
  */
 using System.Net;
@@ -45,6 +45,10 @@ public class NodeManagerTests
             await Answer("Event: FullyBooted\r\nStatus: up\r\n\r\nResponse: Success\r\nOutput: Usage: rpt cmd <node> <cmd>\r\n\r\n");
             await Answer("Response: Follows\r\nPrivilege: Command\r\n2001 1.2.3.4 5 OUT 000:01:02 TRANSCEIVE--END COMMAND--\r\n\r\n");
             await Answer("Response: Error\r\nMessage: Permission denied\r\n\r\n");
+            await Answer("Response: Follows\r\nPrivilege: Command\r\nUsage: rpt cmd <node> <cmd>\r\n--END COMMAND--\r\n\r\n");
+            while ((await r.ReadLineAsync())?.Length > 0) { }
+            await Answer("Response: Success\r\nActionID: allstardesktop6\r\nMessage: Command output follows\r\n\r\n"
+                         + "Response: Follows\r\nActionID: allstardesktop7\r\n2002 5.6.7.8 0 IN 000:00:09\r\n--END COMMAND--\r\n\r\n");
         });
         using var a = new AmiClient();
         Assert.Null(await a.ConnectAsync("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port, "u", "s"));
@@ -52,6 +56,10 @@ public class NodeManagerTests
         Assert.Equal([new AmiLink("2001", "1.2.3.4", "OUT", "000:01:02", "TRANSCEIVE")], await a.LinkStatsAsync("2000"));
         Assert.Null(await a.LinkStatsAsync("2000"));
         Assert.Equal("Node numbers must be digits only.", await a.IlinkAsync("2000", 1, "20 01"));
+        Assert.Equal("Node refused the command: Usage: rpt cmd <node> <cmd>", await a.IlinkAsync("2000", 3, "2001"));
+        // A slow command's reply arrives after its deadline, and the next action skips it.
+        Assert.NotNull(await a.IlinkAsync("2000", 3, "2001"));
+        Assert.Equal([new AmiLink("2002", "5.6.7.8", "IN", "000:00:09", "")], await a.LinkStatsAsync("2000"));
         await server;
         l.Stop();
     }
