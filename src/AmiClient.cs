@@ -161,8 +161,7 @@ public sealed class AmiClient : IDisposable
                     if (other) continue;
                     // A usage text in the output means the command wasn't
                     // accepted, even if the response claimed success.
-                    if (ok && lines.Any(o =>
-                        o.StartsWith("Usage:", StringComparison.OrdinalIgnoreCase)))
+                    if (ok && Usage(lines))
                         ok = false;
                     // For example, "Response: Success" followed by "Output: Usage: rpt ..." comes
                     // back as (false, ["Usage: rpt ..."], "").
@@ -195,13 +194,16 @@ public sealed class AmiClient : IDisposable
                 }
                 if (other) continue;
                 // A usage text is a refusal here too, as an old server's rejected command gives.
-                return (!lines.Any(o => o.StartsWith("Usage:", StringComparison.OrdinalIgnoreCase)),
-                        lines, message);
+                return (!Usage(lines), lines, message);
             }
         }
         catch (Exception ex) { return (false, new(), ex.Message); }
         finally { one.Release(); }
     }
+
+    // A usage text in a command's output means the server didn't accept the command.
+    private static bool Usage(List<string> lines) =>
+        lines.Any(o => o.StartsWith("Usage:", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Line breaks are stripped from the command so it can't start extra headers. The call uses
