@@ -115,7 +115,7 @@ public sealed class Session : IDisposable
         if (PttConfig.LoadSaved() is var b && b != null) { Ptt.JoyId = b.Value.id; Ptt.JoyButton = b.Value.button; }
         else Ptt.AnyJoystick = true;
         // Network changes (DHCP renewals, Wi-Fi flaps, waking from sleep) should end
-        // a reconnect wait at once rather than waiting out the backoff (fix #97).
+        // a reconnect wait at once rather than waiting out the backoff.
         try
         {
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
@@ -326,7 +326,7 @@ public sealed class Session : IDisposable
             var http = TestHttp?.Invoke() ?? new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", timeoutMs: 10000);
             var wt = new WtAuth(http, s.EnsureClientId(), Log, TestToday);
             // The node's own address goes to the portal only when the target is that
-            // node: art must equal the requesting address (fix #95).
+            // node: art must equal the requesting address.
             string localArt = typedTarget == new string(p.Node.Where(char.IsDigit).ToArray()) ? p.LocalAddress : "";
             appPlan = new AppAuthPlan(typedTarget, p.CallerId, p.Secret, WtMethods.Parse(p.SignInMethod), wt, Log, RegisterSecret, TestLookup, localArt);
             // In Auto mode, the log also spells out the order in which the sign-in methods will be
@@ -397,7 +397,7 @@ public sealed class Session : IDisposable
                        $"It may not accept links from this node, or the directory hasn't caught up: try again later.", failure.Value.kind);
 
         // A personal node can end the call the instant our sign-in word arrives, before it
-        // has checked the word (fix #121). That one refusal gets a single second try with
+        // has checked the word. That one refusal gets a single second try with
         // the other sign-in method, and only once.
         if (failure != null && lastRefusedSignIn && !stop.IsCancellationRequested
             && appPlan is { } plan2 && !appFallbackTried
@@ -507,7 +507,7 @@ public sealed class Session : IDisposable
                 if (s.LockMicLevel)
                 {
                     // Hold the line: AllStar Desktop owns the node's Windows recording
-                    // level (fix #98). Anything else Windows shares (Zoom, Teams, Discord)
+                    // level. Anything else Windows shares (Zoom, Teams, Discord)
                     // changes it for every use, and leaving it where that left it changes
                     // on-air loudness, so AllStar pins the saved value for the session.
                     var set = WinMicLevel.Set(micName, s.MicLevelPercent);
@@ -589,7 +589,7 @@ public sealed class Session : IDisposable
             if (appPlan is not null)
             {
                 // The node answers before it checks our word, then asks (PING then LOGIN),
-                // waits, and accepts or hangs up: fix #121.
+                // waits, and accepts or hangs up.
                 StatusText = "Node " + opts.Node + " is checking the sign-in with AllStarLink...";
                 var ack = Stopwatch.StartNew();
                 while (!sessionCall.HeardText && !sessionCall.AnsweredAfterRinging
@@ -623,7 +623,7 @@ public sealed class Session : IDisposable
             // The lambdas below capture txRef and rxRef rather than the fields, which teardown
             // sets to null.
             var txRef = tx;
-            // RMS of the signal WE send, plus the mic gain and Windows level at that moment (fix #111)
+            // RMS of the signal WE send, plus the mic gain and Windows level at that moment
             tx.LevelContext = () =>
             {
                 var lv = OperatingSystem.IsWindows() ? WinMicLevel.Get(micName) : null;
@@ -638,7 +638,7 @@ public sealed class Session : IDisposable
             var rxRef = rx;
             // Without full duplex, RX is muted while keyed. Key-up always unmutes, whatever the
             // duplex setting.
-            tx.OnKeyDown += () => { if (!s.FullDuplex) rxRef.Mute = true; };  // half duplex (fix #124)
+            tx.OnKeyDown += () => { if (!s.FullDuplex) rxRef.Mute = true; };  // half duplex
             tx.OnKeyUp += () => rxRef.Mute = false;
             if (stats is { } spRef)
             {
@@ -647,7 +647,7 @@ public sealed class Session : IDisposable
                 long timeoutsSeen = 0;
                 // Posts run on the thread pool without being awaited, so a slow stats server never
                 // delays keying.
-                tx.OnKeyDown += () => { spRef.OnKey(true); _ = Task.Run(() => spRef.PostKey()); };   // fix #38
+                tx.OnKeyDown += () => { spRef.OnKey(true); _ = Task.Run(() => spRef.PostKey()); };
                 tx.OnKeyUp += () => { if (txRef.Timeouts > timeoutsSeen) { timeoutsSeen = txRef.Timeouts; spRef.OnTimeout(); } spRef.OnKey(false); _ = Task.Run(() => spRef.PostKey()); };
             }
             tx.Start();
@@ -674,8 +674,8 @@ public sealed class Session : IDisposable
                 int busy = 0;                    // at most one check; keying stays responsive
                 tx.OnKeyDown += () => { if (Interlocked.Exchange(ref busy, 1) == 1) return; _ = Task.Run(() => { try
                 {
-                    var lvlNow = WinMicLevel.Get(mn);       // a UAC prompt can stall this (fix #104)
-                    if (lvlNow is { } lv && (lv.level != hold || lv.muted)) { WinMicLevel.Set(mn, hold); Log($"Windows recording level had drifted to {lv.level}%{(lv.muted ? " and MUTED" : "")} - another program is changing it (Zoom's \"Automatically adjust microphone volume\" does this). Set back to {hold}%."); }  // fix #98
+                    var lvlNow = WinMicLevel.Get(mn);       // a UAC prompt can stall this
+                    if (lvlNow is { } lv && (lv.level != hold || lv.muted)) { WinMicLevel.Set(mn, hold); Log($"Windows recording level had drifted to {lv.level}%{(lv.muted ? " and MUTED" : "")} - another program is changing it (Zoom's \"Automatically adjust microphone volume\" does this). Set back to {hold}%."); }
                 } finally { Volatile.Write(ref busy, 0); } }); };
             }
             // Only a plain IAX profile with an AMI user starts the AMI loop. The other modes just
@@ -721,7 +721,7 @@ public sealed class Session : IDisposable
         await c.Ended.Task;
         if (State != SessionState.Connected || c != call || stop.IsCancellationRequested) return;
         string why = c.Error ?? "The connection ended.";
-        // Reconnect only when the profile asks for it and the way the call ended allows it (fix #75).
+        // Reconnect only when the profile asks for it and the way the call ended allows it.
         bool retry = (Profile?.AutoReconnect ?? false) && ReconnectPlan.Retryable(c.Kind);
         if (retry)
         {
@@ -741,14 +741,14 @@ public sealed class Session : IDisposable
     private async Task ReconnectLoopAsync(string why, CancellationToken stop)
     {
         try { await ReconnectTriesAsync(why, stop); }
-        finally { DropDeadCall(); }          // ours is gone on every exit (fix #75)
+        finally { DropDeadCall(); }          // ours is gone on every exit
     }
 
-    // The goodbye to the lost call is logged once per reconnect run (fix #72).
+    // The goodbye to the lost call is logged once per reconnect run.
     private bool goodbyeLogged;
 
-    // Let the node know the dead call is really over, each retry (fix #100): an ended
-    // call whose node still holds it is refused until the node forgets (#36).
+    // Let the node know the dead call is really over, each retry: an ended
+    // call whose node still holds it is refused until the node forgets.
     private void SayGoodbyeToDeadCall()
     {
         // The call is kept for the next try. Send errors are ignored, and the log line appears
@@ -838,7 +838,7 @@ public sealed class Session : IDisposable
     // NetworkAddressChanged fires for every interface change on the PC, up and
     // down, and AvailabilityChanged as well; only a change that leaves a network
     // available ends the wait, and while connecting or connected they land in the
-    // debug log so a test log shows what the OS actually did this session (fix #103).
+    // debug log so a test log shows what the OS actually did this session.
     private bool? lastNetUp;
     /// <summary>
     /// Starts at -10000 so the first event passes the 3 s rule. netClock is a monotonic clock, so
@@ -913,7 +913,7 @@ public sealed class Session : IDisposable
         catch (Exception ex) { Diag.Report("node registration refresh", ex); }
     }
 
-    // Post this node's link to the stats server every minute while the link is up (fix #38).
+    // Post this node's link to the stats server every minute while the link is up.
     private async Task StatsLoopAsync(StatsPoster sp, string target, IaxCall c, CancellationToken ct)
     {
         try
@@ -962,7 +962,7 @@ public sealed class Session : IDisposable
 
     // Every five minutes on a live link: how much audio came from the node and how
     // much of it was missing, so a debug log shows whether the RX path was the one
-    // that lost it (bug #8: every TX test showed gaps)
+    // that lost it
     private async Task RxStatsLoopAsync(CancellationToken ct)
     {
         try
@@ -1009,12 +1009,12 @@ public sealed class Session : IDisposable
         var callToClose = call; call = null;
         var amiToClose = ami; ami = null; amiCts?.Cancel(); amiCts = null; amiToClose?.Dispose();
         DirectLinks = Array.Empty<LinkView>();
-        // RX audio quality for the WHOLE session, in the debug log (bug #8): whether
+        // RX audio quality for the WHOLE session, in the debug log: whether
         // what reached this PC was complete
         if (rxToClose != null && rxToClose.Jb.Received > 0) LogRxStats(rxToClose.Jb, "whole session", total: true);
         if (txToClose != null)
         {
-            txToClose.CloseReason = txReason;            // what the node hears us ending, and why (fix #37)
+            txToClose.CloseReason = txReason;            // what the node hears us ending, and why
             txToClose.Dispose();
             await Task.Delay(150);  // let the UNKEY go out before the socket closes
         }
@@ -1053,7 +1053,7 @@ public sealed class Session : IDisposable
             var c = call; if (c == null) return;
             switch (method)
             {
-                case "text": // app_rpt DTMF text message (fix #90)
+                case "text": // app_rpt DTMF text message
                     // dtmfSeq keeps increasing across all text sends for the life of the Session.
                     c.SendText($"D 0 {src} {++dtmfSeq} {ch}");
                     await Task.Delay(150); break;
@@ -1256,17 +1256,17 @@ public sealed class Session : IDisposable
     private bool lastRefusedSignIn;
     private bool lastQuickDrop;
     // The node the Link box was set to when this session connected, for remembering
-    // that we unlinked there (fix #40).
+    // that we unlinked there.
     private string nodeTarget = "";
     /// <summary>
     /// Keyed by node target and holding UTC times. It lasts as long as the Session.
     /// </summary>
     private readonly Dictionary<string, DateTime> unlinkedAt = [];
-    private IaxCall? deadCall;                 // the lost call, kept to say goodbye (fix #72)
+    private IaxCall? deadCall;                 // the lost call, kept to say goodbye
     /// <summary>
     /// Passed to NodePlan.Prepare on the first connect only, never on reconnects.
     /// </summary>
-    public Func<string, bool>? ConfirmOtherDevice;   // "the site is online from elsewhere" (fix #88); UI sets it
+    public Func<string, bool>? ConfirmOtherDevice;   // "the site is online from elsewhere"; UI sets it
     public static Func<int, string?>? TestProbe;     // test hook
     // Test hooks for the App Authentication path: a fake portal, a date, a DNS lookup
     public static Func<IWtHttp>? TestHttp;
