@@ -4,7 +4,7 @@
 namespace IaxTest;
 
 /// <summary>
-/// 통화 종료 분류.
+/// How a call ended.
 /// </summary>
 public enum EndKind
 {

@@ -6,8 +6,8 @@ namespace IaxTest;
 public interface IWtHttp
 {
     /// <summary>
-    /// <paramref name="cookies"/> 는 "name=value; name2=value2" 형식의 `Cookie:` 헤더 값.
-    /// null 이면 cookie 없이 보냄.
+    /// <paramref name="cookies"/> is the `Cookie:` header value, in the form "name=value; name2=value2".
+    /// Null sends no cookie.
     /// </summary>
     Response Post(string url, string contentType, string body, string? cookies = null);
     Response Get(string url, string? cookies = null);
