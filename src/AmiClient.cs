@@ -255,9 +255,9 @@ public sealed class AmiClient : IDisposable
             // HHH:MM:SS, with any fourth field dropped.
             string elapsed = f[4];
             // For example, "000:01:02:03" becomes "000:01:02", while "000:01:02" is kept as it is.
-            var seconds = elapsed.Split(':');
-            if (seconds.Length == 4)
-                elapsed = $"{seconds[0]}:{seconds[1]}:{seconds[2]}";
+            var parts = elapsed.Split(':');
+            if (parts.Length == 4)
+                elapsed = $"{parts[0]}:{parts[1]}:{parts[2]}";
             // RECV (f[2]) is not kept, and MODE is empty when the line has only five fields.
             links.Add(new AmiLink(f[0], f[1], f[3], elapsed, f.Length > 5 ? f[5] : ""));
         }

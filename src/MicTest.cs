@@ -63,19 +63,19 @@ public sealed class MicTest
         }
         finally { mic.Dispose(); }
         if (fault is not null) throw fault;                // a pipeline error propagates as the original exception type
-        short[][] rec2; double[] energy2, cut2; double peak2;
+        short[][] recorded; double[] energies, cuts; double peakSample;
         // The lists are copied under the lock because the mic callback may still be appending
         // while this line runs.
-        lock (frames) { rec2 = frames.ToArray(); energy2 = energy.ToArray(); cut2 = cut.ToArray(); peak2 = peak; }
-        var result = Measure(energy2, cut2, peak2);
+        lock (frames) { recorded = frames.ToArray(); energies = energy.ToArray(); cuts = cut.ToArray(); peakSample = peak; }
+        var result = Measure(energies, cuts, peakSample);
         // Playback is the optional half. A cancelled test or a missing output
         // device still returns the measurement; only a dying capture above
         // propagates, because that result would be a lie.
-        if (ct.IsCancellationRequested || output is null || rec2.Length == 0) return result;
+        if (ct.IsCancellationRequested || output is null || recorded.Length == 0) return result;
         onState?.Invoke("Playing back what a node would hear...");
         // Every frame goes through an encode and decode before playback, so the listener hears the
         // codec's loss, and the whole queue is filled before output starts.
-        var queue = new ConcurrentQueue<short[]>(rec2.Select(f => G711.Decode(G711Enc.Encode(f))));
+        var queue = new ConcurrentQueue<short[]>(recorded.Select(f => G711.Decode(G711Enc.Encode(f))));
         var silence = new short[160];
         try
         {
@@ -85,7 +85,7 @@ public sealed class MicTest
             var sw = Stopwatch.StartNew();
             // The wait ends when the queue drains, on cancellation, or when the time budget runs
             // out; for 250 frames that budget is 250 × 20 + 3000 = 8000 ms.
-            while (!queue.IsEmpty && !ct.IsCancellationRequested && sw.ElapsedMilliseconds < rec2.Length * 20L + 3000)
+            while (!queue.IsEmpty && !ct.IsCancellationRequested && sw.ElapsedMilliseconds < recorded.Length * 20L + 3000)
                 await Task.Delay(50).ConfigureAwait(false);
             await Task.Delay(300).ConfigureAwait(false);   // let the device's own ring drain
         }

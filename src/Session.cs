@@ -400,11 +400,11 @@ public sealed class Session : IDisposable
         // has checked the word. That one refusal gets a single second try with
         // the other sign-in method, and only once.
         if (failure != null && lastRefusedSignIn && !stop.IsCancellationRequested
-            && appPlan is { } plan2 && !appFallbackTried
-            && plan2.FallbackAfterRefusal() is { } other)
+            && appPlan is { } app && !appFallbackTried
+            && app.FallbackAfterRefusal() is { } other)
         {
             appFallbackTried = true;
-            Log($"Node {plan2.Node} ended the call during sign-in ({WtMethods.Label(plan2.LastToken!.Method)}); trying {WtMethods.Label(other)} once.");
+            Log($"Node {app.Node} ended the call during sign-in ({WtMethods.Label(app.LastToken!.Method)}); trying {WtMethods.Label(other)} once.");
             appOnly = other;
             // appOnly forces the other method inside TryConnectAsync. It is cleared in finally so
             // later tries go back to the plan's own choice.
@@ -604,10 +604,10 @@ public sealed class Session : IDisposable
                     lastRefusedSignIn = sessionCall.Kind is EndKind.Rejected or EndKind.RemoteHangup;
                     if (lastRefusedSignIn)
                         why = $"Node {opts.Node} ended the call during sign-in. It may not accept app connections, or it refused the sign-in ({WtMethods.Label(appPlan.LastToken?.Method ?? WtMethod.Auto)}).";
-                    var kind2 = lastRefusedSignIn ? EndKind.Rejected : sessionCall.Kind == EndKind.Local ? EndKind.NoAnswer : sessionCall.Kind;
+                    var kind = lastRefusedSignIn ? EndKind.Rejected : sessionCall.Kind == EndKind.Local ? EndKind.NoAnswer : sessionCall.Kind;
                     mic.Dispose();
                     await TeardownAsync("disconnected");
-                    return (why, kind2);
+                    return (why, kind);
                 }
                 // A timeout without confirmation isn't treated as a failure: the call goes ahead.
                 if (!sessionCall.HeardText && !sessionCall.AnsweredAfterRinging)
