@@ -212,7 +212,7 @@ public sealed class IaxCall : IDisposable
     {
         lock (gate)    // ACKs don't advance oseq, but Build copies it: don't race another send
         {
-            var pkt = Build((byte)Ft.IAX, (byte)Iax.ACK, Array.Empty<byte>(), theirTs, oseq, false);
+            var pkt = Build((byte)Ft.IAX, Iax.ACK, Array.Empty<byte>(), theirTs, oseq, false);
             Send(pkt);
         }
     }
@@ -248,7 +248,7 @@ public sealed class IaxCall : IDisposable
     /// Clears the queue and resets both sequence counters and dcall, so a retried NEW starts at
     /// oseq 0 and the earlier NEW is never retransmitted.
     /// </summary>
-    private void StartCall() { lock (gate) { pending.Clear(); oseq = 0; iseq = 0; dcall = 0; } SendReliable((byte)Ft.IAX, (byte)Iax.NEW, NewPayload(), null, $"node={opt.Node}{(opt.CalledNumber.Length>0 ? " called=" + opt.CalledNumber : "")} user={opt.User} {(opt.NodeLink?"from="+opt.CallingNumber:"callerid=" + (opt.CallerIdForLog.Length>0?opt.CallerIdForLog:opt.CallerId))}" + (useCallToken ? (callToken == null ? " +calltoken(empty)" : " +calltoken") : "")); }
+    private void StartCall() { lock (gate) { pending.Clear(); oseq = 0; iseq = 0; dcall = 0; } SendReliable((byte)Ft.IAX, Iax.NEW, NewPayload(), null, $"node={opt.Node}{(opt.CalledNumber.Length>0 ? " called=" + opt.CalledNumber : "")} user={opt.User} {(opt.NodeLink?"from="+opt.CallingNumber:"callerid=" + (opt.CallerIdForLog.Length>0?opt.CallerIdForLog:opt.CallerId))}" + (useCallToken ? (callToken == null ? " +calltoken(empty)" : " +calltoken") : "")); }
 
     /// <summary>
     /// Task.WhenAny does not throw when the delay is cancelled, so cancellation simply returns; the
@@ -286,7 +286,7 @@ public sealed class IaxCall : IDisposable
         }
         // HANGUP is queued like any reliable frame, so an empty pending list below means it, and
         // everything before it, was acknowledged.
-        SendReliable((byte)Ft.IAX, (byte)Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Dumped Call").ToArray(), null, null);
+        SendReliable((byte)Ft.IAX, Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Dumped Call").ToArray(), null, null);
         var sw = Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < 3000)
         {
@@ -371,7 +371,7 @@ public sealed class IaxCall : IDisposable
             var stamp = Now;
             // The stamp is stored before sending, so a fast PONG always finds it.
             lock (gate) pingSentAt[stamp] = now;
-            SendReliable((byte)Ft.IAX, (byte)Iax.PING, Array.Empty<byte>(), stamp);
+            SendReliable((byte)Ft.IAX, Iax.PING, Array.Empty<byte>(), stamp);
         }
     }
 
@@ -432,7 +432,7 @@ public sealed class IaxCall : IDisposable
         var payload = d.AsSpan(12);
 
         // Frames for another call are dropped; a CALLTOKEN reply is taken as it is.
-        if (dstCall != scall && !(type == (byte)Ft.IAX && sub == (byte)Iax.CALLTOKEN)) return;
+        if (dstCall != scall && !(type == (byte)Ft.IAX && sub == Iax.CALLTOKEN)) return;
 
         lock (gate)
         {
@@ -448,18 +448,18 @@ public sealed class IaxCall : IDisposable
         }
 
         // ACKs are never numbered into the inbound sequence and need no reply.
-        if (type == (byte)Ft.IAX && sub == (byte)Iax.ACK) return;
+        if (type == (byte)Ft.IAX && sub == Iax.ACK) return;
         lock (gate)
         {
             // An in-order frame advances iseq. A frame 1 to 128 behind it is a repeat: it is
             // re-acknowledged and not processed again. Example: iseq 10, theirO 8 gives lag 2. A
             // frame ahead of iseq is processed without moving iseq.
-            if (theirO == (byte)iseq) { iseq++; } else { var lag = (byte)(iseq - theirO); if (lag is >= 1 and <= 128) { SendAck(theirTs); return; } }
+            if (theirO == iseq) { iseq++; } else { var lag = (byte)(iseq - theirO); if (lag is >= 1 and <= 128) { SendAck(theirTs); return; } }
         }
 
         var name = Iax.Name(type, sub);
         // PONG, LAGRQ and voice are left out of the per-frame log because they arrive steadily.
-        if (type != (byte)Ft.VOICE && !(type == (byte)Ft.IAX && (sub == (byte)Iax.PONG || sub == (byte)Iax.LAGRQ))) log($"<- {name}  (ts={theirTs} oseq={theirO} iseq={theirI}{(((d[2] & 0x80)) != 0 ? " R" : "")})");
+        if (type != (byte)Ft.VOICE && !(type == (byte)Ft.IAX && (sub == Iax.PONG || sub == Iax.LAGRQ))) log($"<- {name}  (ts={theirTs} oseq={theirO} iseq={theirI}{((d[2] & 0x80) != 0 ? " R" : "")})");
 
         switch (type)
         {
@@ -486,7 +486,7 @@ public sealed class IaxCall : IDisposable
                         log("   Node " + opt.CalledNumber + " unlinked us (!!DISCONNECT!!).");
                         // This HANGUP is built and sent once without queueing, so it is never
                         // retransmitted.
-                        lock (gate) { Send(Build((byte)Ft.IAX, (byte)Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Disconnected").ToArray(), Now, oseq++, false)); }
+                        lock (gate) { Send(Build((byte)Ft.IAX, Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Disconnected").ToArray(), Now, oseq++, false)); }
                         if (!hangingUp) { Error = "Node " + opt.CalledNumber + " unlinked this node."; if (Kind == EndKind.Unknown) Kind = EndKind.RemoteHangup; }
                         Ended.TrySetResult();
                     }
@@ -517,7 +517,7 @@ public sealed class IaxCall : IDisposable
         var ies = IeReader.Parse(payload);
         switch (sub)
         {
-            case (byte)Iax.AUTHREQ:
+            case Iax.AUTHREQ:
                 var methods = IeReader.Num(ies, Ie.AUTHMETHODS);
                 // AUTHMETHODS is a bit mask; any set of methods lacking the MD5 bit ends the call.
                 if ((methods & (uint)AuthMethod.MD5) == 0) { Fail($"Node asked for auth method {methods}, but only MD5 is supported.", EndKind.Rejected); return; }
@@ -525,17 +525,17 @@ public sealed class IaxCall : IDisposable
                 // The response is the MD5 of the challenge followed by the secret, as 32 lowercase
                 // hex characters.
                 var hash = Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes(challenge + opt.Secret))).ToLowerInvariant();
-                SendReliable((byte)Ft.IAX, (byte)Iax.AUTHREP, new IeWriter().Str(Ie.MD5_RESULT, hash).ToArray(), null, "(MD5)");
+                SendReliable((byte)Ft.IAX, Iax.AUTHREP, new IeWriter().Str(Ie.MD5_RESULT, hash).ToArray(), null, "(MD5)");
                 // Set once the reply is sent; the node's ACCEPT or REJECT gives the verdict.
                 Authenticated = true;
                 break;
-            case (byte)Iax.ACCEPT:
+            case Iax.ACCEPT:
                 SendAck(ts);
                 Accepted = true;
                 var fmt = IeReader.Num(ies, Ie.FORMAT);
                 log("   Codec: " + (fmt == (uint)Format.ULAW ? "u-law" : $"0x{fmt:X}"));
                 break;
-            case (byte)Iax.CALLTOKEN:
+            case Iax.CALLTOKEN:
                 // A reply without the IE leaves an empty token.
                 callToken = ies.TryGetValue(Ie.CALLTOKEN, out var ct) ? ct : Array.Empty<byte>();
                 useCallToken = true;
@@ -544,7 +544,7 @@ public sealed class IaxCall : IDisposable
                 // again at zero.
                 StartCall();                                   // full retry is correct per RFC 5456
                 break;
-            case (byte)Iax.REJECT:
+            case Iax.REJECT:
                 SendAck(ts);
                 var cause = IeReader.Str(ies, Ie.CAUSE);
                 RejectCause = cause;
@@ -555,7 +555,7 @@ public sealed class IaxCall : IDisposable
                 else Fail(opt.RingingIsUp ? "Node rejected the call before the sign-in" + (cause.Length>0 ? " (\"" + cause + "\")" : "") + "."
                     : "Node rejected the call: \"" + cause + "\". Usually a wrong username, password or node number.", EndKind.Rejected);
                 break;
-            case (byte)Iax.HANGUP:
+            case Iax.HANGUP:
                 SendAck(ts);
                 HangupCause = IeReader.Str(ies, Ie.CAUSE);
                 log("   Node hung up: \"" + HangupCause + "\"");
@@ -563,28 +563,28 @@ public sealed class IaxCall : IDisposable
                 if (!hangingUp) { Error = "Node ended the call."; if (Kind == EndKind.Unknown) Kind = Answered ? EndKind.RemoteHangup : EndKind.Rejected; }
                 Ended.TrySetResult();
                 break;
-            case (byte)Iax.PING:
+            case Iax.PING:
                 // Answer with PONG: app_rpt sends PING when it has heard nothing lately (and that keeps
                 // our silence watchdog refreshed).
-                SendReliable((byte)Ft.IAX, (byte)Iax.PONG, Array.Empty<byte>(), ts);
+                SendReliable((byte)Ft.IAX, Iax.PONG, Array.Empty<byte>(), ts);
                 break;
-            case (byte)Iax.PONG:
+            case Iax.PONG:
                 SendAck(ts);
                 // Round trip is the gap between now and the stored send time of the PING whose
                 // timestamp came back.
                 lock (gate) if (pingSentAt.Remove(ts, out var sent)) LastPongRttMs = clock.ElapsedMilliseconds - sent;
                 log($"<- PONG  round trip {LastPongRttMs} ms");
                 break;
-            case (byte)Iax.LAGRQ:
+            case Iax.LAGRQ:
                 SendAck(ts);
                 // The reply echoes the request's timestamp.
-                SendReliable((byte)Ft.IAX, (byte)Iax.LAGRP, Array.Empty<byte>(), ts);   // echo ts
+                SendReliable((byte)Ft.IAX, Iax.LAGRP, Array.Empty<byte>(), ts);   // echo ts
                 break;
-            case (byte)Iax.INVAL:
+            case Iax.INVAL:
                 // Not acknowledged; INVAL ends the call at once.
                 Fail("Node replied INVAL (it doesn't recognize this call).", Answered ? EndKind.LinkLost : EndKind.Rejected);
                 break;
-            case (byte)Iax.VNAK:
+            case Iax.VNAK:
                 // Only logged; the pending frames go again through the 1 s retransmit timer.
                 log("   Node asked for retransmission (VNAK).");
                 break;
@@ -681,7 +681,7 @@ public sealed class IaxCall : IDisposable
         lock (gate)
         {
             Send(Build((byte)Ft.CONTROL, (byte)CtlCode.UNKEY, Array.Empty<byte>(), Now, oseq++, false));   // not acked; radio state is moot
-            Send(Build((byte)Ft.IAX, (byte)Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Link lost").ToArray(), Now, oseq++, false));
+            Send(Build((byte)Ft.IAX, Iax.HANGUP, new IeWriter().Str(Ie.CAUSE, "Link lost").ToArray(), Now, oseq++, false));
         }
     }
 

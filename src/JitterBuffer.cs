@@ -58,7 +58,7 @@ public sealed class JitterBuffer
     {
         // Rounds to the nearest slot, e.g. ts 169 goes to slot 8 and ts 170 to slot 9; a second
         // frame for the same slot replaces the first.
-        long slot = ((long)ts + 10) / 20;   // nearest 20 ms slot
+        long slot = ((long)ts + FrameMs / 2) / FrameMs;   // nearest 20 ms slot
         lock (gate)
         {
             Received++;
@@ -85,7 +85,7 @@ public sealed class JitterBuffer
                 // has waited that long.
                 bool full = frames.Count >= primeFrames
                             || (frames.Count > 0
-                                && clock.ElapsedMilliseconds - firstArrivalMs >= (double)primeFrames * FrameMs);
+                                && clock.ElapsedMilliseconds - firstArrivalMs >= primeFrames * FrameMs);
                 // With 5 prime frames, playback starts once 5 frames are buffered, or once a
                 // single frame has waited 100 ms.
                 if (!full)

@@ -65,11 +65,11 @@ public sealed class SpectrumAnalyzer {
     /// <summary>Feed one microphone frame. Bands narrower than an FFT bin interpolate
     /// between bin centers; wider bands take their loudest bin.</summary>
     public void Push(short[] frame) {
-        double sq = 0, dev = 0; int peak = 0;
+        double sq = 0; int peak = 0;
         foreach (short s in frame) { ring[ringPos] = s; ringPos = (ringPos + 1) % FftSize; sq += (double)s * s; int a = Math.Abs((int)s); if (a > peak) peak = a; }
-        double rms = Math.Sqrt(sq / frame.Length); dev = peak;
+        double rms = Math.Sqrt(sq / frame.Length);
         RmsDb = rms < 1 ? -120 : 20 * Math.Log10(rms / 32768);
-        PeakDb = dev < 1 ? -120 : 20 * Math.Log10(dev / 32768);
+        PeakDb = peak < 1 ? -120 : 20 * Math.Log10(peak / 32768.0);
 
         // Reading from ringPos unrolls the ring oldest-first, so the window lines up with time
         // order.
