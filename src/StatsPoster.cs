@@ -123,10 +123,9 @@ public sealed class StatsPoster {
             ok = false;
             if (!failedLast) log($"Stats post to stats.allstarlink.org failed: {ex.Message}");    // only the first failure in a streak
         }
-        bool first;
         // The start-up message appears only if post number 1, the one whose own URL carries
         // seqno=1, succeeds. If that one fails, the message is never logged.
-        first = ok && url.Contains("&seqno=1&");
+        bool first = ok && url.Contains("&seqno=1&");
         if (ok && failedLast) log($"Stats posts to stats.allstarlink.org working again.");
         if (first) log($"Stats posted to stats.allstarlink.org (every 60 s while linked, and at each key-up and unkey; version {appVersion}).");
         // failedLast drives the edge logging above: a run of failures logs once, and the next
